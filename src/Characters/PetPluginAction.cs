@@ -1,0 +1,14 @@
+using ZenDesktop.Core.Localization;
+
+namespace ZenDesktop.Core.Characters;
+
+/// <summary>
+/// Shell-neutral primary action embedded by a mounted character plugin.
+/// </summary>
+public sealed record PetPluginAction(
+    string Id,
+    L10nKey TitleKey,
+    string SystemImage,
+    bool RequiresAuthentication = false,
+    bool RequiresIdleConversation = false,
+    PetPluginActionAvailability Availability = PetPluginActionAvailability.Always);
