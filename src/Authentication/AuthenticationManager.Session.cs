@@ -17,3 +17,13 @@ public sealed record PersistedAuthenticationSession(
     string Email,
     DateTimeOffset LoginDate,
     VirtualCharacterInfoSnapshot[] VirtualCharacterInfos);
+
+/// <summary>
+/// A linked device as saved with the session; the fields mirror VirtualCharacterInfo.
+/// </summary>
+public sealed record VirtualCharacterInfoSnapshot(
+    string? InstanceId,
+    string? DeviceCode,
+    string? MachineInstanceName,
+    string? Imei,
+    string SerialNumber);

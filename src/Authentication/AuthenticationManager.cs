@@ -128,7 +128,7 @@ public sealed class AuthenticationManager : ITextChatIdentityProvider, IConversa
     {
         try
         {
-            var login = await _apiClient.LoginWithEmailAsync(email, code, cancellationToken).ConfigureAwait(false);
+            var login = await _apiClient.LoginAsync(email, code, cancellationToken).ConfigureAwait(false);
             // The token and login date must be set before StoreCharacterInfos runs, because it
             // throws when either is missing.
             lock (_gate)
@@ -136,7 +136,7 @@ public sealed class AuthenticationManager : ITextChatIdentityProvider, IConversa
                 _currentToken = login.Token;
                 // Session age is measured from the local clock at login, not from a server time.
                 _sessionLoginDate = DateTimeOffset.UtcNow;
-                Email = login.Email;
+                Email = email;
             }
             var infos = await _apiClient.FetchVirtualCharacterInfosAsync(cancellationToken).ConfigureAwait(false);
             StoreCharacterInfos(infos);
@@ -144,7 +144,8 @@ public sealed class AuthenticationManager : ITextChatIdentityProvider, IConversa
             // IsAuthenticated becomes true only after the device list has been fetched and saved.
             IsAuthenticated = true;
             NotifyStateChanged();
-            return new AuthenticationLoginResult(login.Email, login.NewUser);
+            // A device list without this character's companion signs in with a warning.
+            return new AuthenticationLoginResult(CurrentCharacterInfo is null ? Localization.L10nKey.AuthCharacterSyncWarning : null);
         }
         catch (AppApiException exception)
         {

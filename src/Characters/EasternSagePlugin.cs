@@ -14,8 +14,8 @@ public sealed class EasternSagePlugin : IPetCharacterPlugin
     /// and feather radius.
     /// </summary>
     public PetSkin Skin { get; } = new(
-        resourceName: "zhang-sanfeng-idle.png",
-        closedEyeProfile: new PetClosedEyeProfile(
+        IdleResourceName: "zhang-sanfeng-idle.png",
+        ClosedEyeProfile: new PetClosedEyeProfile(
             "zhang-sanfeng-eyes-closed.png",
             MaskOffsetX: 0,
             MaskOffsetY: -77,
@@ -35,28 +35,28 @@ public sealed class EasternSagePlugin : IPetCharacterPlugin
     /// uses a 140 ms pause.
     /// </summary>
     public PetBlinkProfile BlinkProfile { get; } = new(
-        firstBlinkDelay: TimeSpan.FromMilliseconds(1250),
-        minimumInterval: TimeSpan.FromMilliseconds(4400),
-        maximumInterval: TimeSpan.FromMilliseconds(7100),
-        closeDuration: TimeSpan.FromMilliseconds(105),
-        eyesClosedDuration: TimeSpan.FromMilliseconds(52),
-        openDuration: TimeSpan.FromMilliseconds(72),
-        doubleBlinkChance: 0.12,
-        doubleBlinkPause: TimeSpan.FromMilliseconds(140));
+        FirstDelay: TimeSpan.FromMilliseconds(1250),
+        IntervalMin: TimeSpan.FromMilliseconds(4400),
+        IntervalMax: TimeSpan.FromMilliseconds(7100),
+        CloseAnimationDuration: TimeSpan.FromMilliseconds(105),
+        ClosedDuration: TimeSpan.FromMilliseconds(52),
+        OpenAnimationDuration: TimeSpan.FromMilliseconds(72),
+        SecondBlinkChance: 0.12,
+        SecondBlinkGap: TimeSpan.FromMilliseconds(140));
     public PetCharacterCopyProfile Copy { get; } = new(
         GlyphKey: L10nKey.ZhangSanfengGlyph,
         CardTitleKey: L10nKey.ZhangSanfengCardTitle,
         CardPromptKey: L10nKey.ZhangSanfengCardPrompt,
         ConversationTitleKey: L10nKey.ZhangSanfengConversationTitle,
         ConversationPromptKey: L10nKey.ZhangSanfengConversationPrompt,
-        ConversationInitialGreetingKey: L10nKey.ZhangSanfengInitialGreeting,
-        ConversationThinkingKey: L10nKey.ZhangSanfengThinking);
+        InitialGreetingKey: L10nKey.ZhangSanfengInitialGreeting,
+        ThinkingKey: L10nKey.ZhangSanfengThinking);
     /// <summary>
     /// The window title key is passed by position, so it must stay the second argument. The named
     /// arguments before it compile only because they sit in their declared positions.
     /// </summary>
     public PetMeditationCopyProfile MeditationCopy { get; } = new(
-        IncludesWindowTitle: false,
+        ShowsCharacterIdentity: false,
         L10nKey.ZhangCultivationWindowTitle,
         SubtitleKey: L10nKey.ZhangCultivationSubtitle,
         TopicLabelKey: L10nKey.CultivationTopicLabel,
@@ -79,7 +79,7 @@ public sealed class EasternSagePlugin : IPetCharacterPlugin
         AudioTooShortKey: L10nKey.CultivationAudioTooShort,
         PlaybackFailedKey: L10nKey.CultivationPlaybackFailed,
         RequestCommandKey: L10nKey.CultivationRequestCommand,
-        ThemeRequestCommandFormatKey: L10nKey.CultivationThemeRequestCommandFormat);
+        ThemedRequestCommandFormatKey: L10nKey.CultivationThemeRequestCommandFormat);
 
     /// <summary>
     /// Only the Update entry sets an Availability condition. The other hover entries set none here.
@@ -181,17 +181,17 @@ public sealed class EasternSagePlugin : IPetCharacterPlugin
             "zhangSanfeng.quickAction.dailyAlmanac",
             L10nKey.DailyAlmanac,
             L10nKey.DailyAlmanacPrompt,
-            SystemSymbolName: "calendar"),
+            systemImage: "calendar"),
         PetConversationQuickAction.Send(
             "zhangSanfeng.quickAction.taoism",
             L10nKey.ZhangConversationSkillTaoism,
             L10nKey.ZhangConversationSkillTaoismPrompt,
-            SystemSymbolName: "circle.lefthalf.filled"),
+            systemImage: "circle.lefthalf.filled"),
         PetConversationQuickAction.Send(
             "zhangSanfeng.quickAction.daoDeJing",
             L10nKey.ZhangConversationSkillDaoDeJing,
             L10nKey.ZhangConversationSkillDaoDeJingPrompt,
-            SystemSymbolName: "book.closed.fill")
+            systemImage: "book.closed.fill")
     ];
 
     /// <summary>
@@ -280,4 +280,8 @@ public sealed class EasternSagePlugin : IPetCharacterPlugin
     /// action use one prompt.
     /// </summary>
     public L10nKey DailyAlmanacReminderPromptKey => L10nKey.DailyAlmanacPrompt;
+    /// <summary>
+    /// Delivered in place of a reminder whose content could not be fetched.
+    /// </summary>
+    public L10nKey DailyAlmanacReminderUnavailableKey => L10nKey.ChatConnectionError;
 }

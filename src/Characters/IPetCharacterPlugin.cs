@@ -18,6 +18,7 @@ public interface IPetCharacterPlugin
     PetCharacterCopyProfile Copy { get; }
     PetMeditationCopyProfile MeditationCopy { get; }
     L10nKey DailyAlmanacReminderPromptKey { get; }
+    L10nKey DailyAlmanacReminderUnavailableKey { get; }
     IReadOnlyList<PetPluginAction> HoverActions { get; }
     IReadOnlyList<PetPluginAction> CardActions { get; }
     IReadOnlyList<PetConversationStarter> ConversationStarters { get; }

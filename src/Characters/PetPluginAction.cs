@@ -8,7 +8,7 @@ namespace ZenDesktop.Core.Characters;
 public sealed record PetPluginAction(
     string Id,
     L10nKey TitleKey,
-    string SystemImage,
+    string SystemSymbolName,
     bool RequiresAuthentication = false,
     bool RequiresIdleConversation = false,
     PetPluginActionAvailability Availability = PetPluginActionAvailability.Always);

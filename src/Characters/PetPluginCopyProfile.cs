@@ -31,8 +31,8 @@ public sealed record PetConversationStarter(string Id, L10nKey PromptKey);
 public sealed record PetConversationQuickAction(
     string Id,
     L10nKey TitleKey,
-    string SystemImage,
-    PetConversationQuickActionBehaviorKind Behavior,
+    string SystemSymbolName,
+    PetConversationQuickActionBehaviorKind BehaviorKind,
     L10nKey? PromptKey = null)
 {
     /// <summary>

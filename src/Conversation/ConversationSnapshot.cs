@@ -16,10 +16,10 @@ public sealed class ConversationAudioAttachment {
     public string? FilePath { get; set; }
     public bool IsTextExpanded { get; set; }
     /// <summary>
-    /// With a file path, audio is playable in any state; without one, only Recorded or Sent audio
+    /// With a file path, audio is playable in any state; without one, only Ready or Complete audio
     /// is.
     /// </summary>
-    public bool IsPlayable => FilePath != null || State is ConversationAudioState.Recorded or ConversationAudioState.Sent;
+    public bool IsPlayable => FilePath != null || State is ConversationAudioState.Ready or ConversationAudioState.Complete;
 }
 
 public sealed class ConversationMessage {

@@ -717,11 +717,11 @@ public sealed partial class ConversationStore
         if (_activeAudioSession.Pcm.Length <= previousBytes) return false;
         if (FindMessage(responseId) is not { } message) return false;
         var isComplete = message.Audio?.State == ConversationAudioState.Complete || _activeAudioSession.IsFinished;
-        // The state moves from Pending to Preparing once the buffer is playable, then to Complete.
+        // The state moves from Receiving to Ready once the buffer is playable, then to Complete.
         // Complete never goes back.
         var state = isComplete
             ? ConversationAudioState.Complete
-            : (_activeAudioSession.IsPlayable ? ConversationAudioState.Preparing : ConversationAudioState.Pending);
+            : (_activeAudioSession.IsPlayable ? ConversationAudioState.Ready : ConversationAudioState.Receiving);
         var didCreateAttachment = message.Audio is null;
         var attachment = message.Audio ??= new ConversationAudioAttachment();
         var didChange = didCreateAttachment || attachment.State != state;
@@ -998,7 +998,7 @@ public sealed partial class ConversationStore
             FilePath = message.Audio?.FilePath,
             IsTextExpanded = message.Audio?.IsTextExpanded == true,
         };
-        _audioPlayer.AppendMemory(responseId, session.PcmBytes, completePlayback: true);
+        _audioPlayer.AppendMemory(responseId, session.PcmBytes, isFinal: true);
         PersistAudio(responseId, session);
     }
 
@@ -1071,7 +1071,7 @@ public sealed partial class ConversationStore
         AppendMessage(new ConversationMessage(ConversationRole.ZenMaster, _localization[key]));
         // Subscription errors also raise SubscriptionExpired so the host can react beyond the chat
         // bubble.
-        if (key is ZenDesktop.Core.Localization.L10nKey.ChatSubscriptionNotEffective or ZenDesktop.Core.Localization.L10nKey.ChatSubscriptionExpired)
+        if (key is ZenDesktop.Core.Localization.L10nKey.MembershipFreeQuotaExpiredMessage or ZenDesktop.Core.Localization.L10nKey.MembershipRechargeQuotaExpiredMessage)
             SubscriptionExpired?.Invoke(this, key);
     }
 

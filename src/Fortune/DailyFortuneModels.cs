@@ -72,7 +72,7 @@ public sealed record DailyFortuneRequest(
         // The argument order must match the template's placeholders: topics, gender, calendar,
         // date, time.
         return localization.Format(
-            L10nKey.DailyFortunePromptTemplate,
+            L10nKey.DailyFortunePromptFormat,
             language,
             string.Join(separator, selectedTopics),
             localization.Text(Gender.TitleKey(), language),

@@ -278,7 +278,7 @@ public sealed class MeditationAudioPipeline : IDisposable
             // pipeline.
             if (Volatile.Read(ref _stopped) != 0)
                 return false;
-            _player.ToggleMemory(_streamId, preroll, isMp3: false);
+            _player.ToggleMemory(_streamId, preroll, isFinal: false);
             // Playback counts as started only if the player reports playing right after loading
             // the preroll.
             playing = _player.IsPlaying;
@@ -304,7 +304,7 @@ public sealed class MeditationAudioPipeline : IDisposable
         {
             if (Volatile.Read(ref _stopped) != 0)
                 return;
-            _player.AppendMemoryChunk(_streamId, pcm, isMp3: false);
+            _player.AppendMemoryChunk(_streamId, pcm, isFinal: false);
         }
     }
 

@@ -628,7 +628,7 @@ public sealed class MeditationStore
             }
 
             // An expired subscription is never retried. Fail raises SubscriptionExpired only when
-            // the resulting key is MeditationSubscriptionExpired or MeditationAiCloseError.
+            // the resulting key is one of the two quota-expired messages.
             if (ex.Kind == TextChatSocketErrorKind.SubscriptionExpired &&
                 ex.SubscriptionKind is { } expirationKind)
             {
@@ -1080,7 +1080,7 @@ public sealed class MeditationStore
         FailureKey = key;
         Notify();
 
-        if (key is L10nKey.MeditationSubscriptionExpired or L10nKey.MeditationAiCloseError)
+        if (key is L10nKey.MembershipFreeQuotaExpiredMessage or L10nKey.MembershipRechargeQuotaExpiredMessage)
         {
             SubscriptionExpired?.Invoke(this, key);
         }
@@ -1197,7 +1197,20 @@ public sealed class MeditationStore
     private readonly Action<Action> _marshalToUi;
     private readonly Action<Action> _postToUi;
     private Guid? _activeRequestId;
-    private bool _isReceivingResponse;
+    private bool _receivingResponse;
+    /// <summary>
+    /// True while this store's request holds the shared chat socket; published to
+    /// MeditationActivityState so reminders wait for it.
+    /// </summary>
+    private bool _isReceivingResponse
+    {
+        get => _receivingResponse;
+        set
+        {
+            _receivingResponse = value;
+            MeditationActivityState.Shared.SetUsingWebSocket(value);
+        }
+    }
     private TtsPcmStreamSession? _audioSession;
     private MeditationAudioPipeline? _pipeline;
     private TimeSpan _bufferedDuration;

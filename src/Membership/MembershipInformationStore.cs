@@ -321,7 +321,7 @@ public sealed partial class MembershipInformationStore
 			// only on a terminal status, an unknown status or cancellation. Cancellation surfaces
 			// as OperationCanceledException from the delay or the query.
 			await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken).ConfigureAwait(false);
-			MembershipPaymentStatus status = await _membership
+			MembershipPaymentStatus status = (MembershipPaymentStatus)await _membership
 				.QueryMembershipPaymentStatusAsync(
 					checkout.OrderToken,
 					checkout.OrderId,

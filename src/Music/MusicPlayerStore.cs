@@ -1,5 +1,6 @@
 using ZenDesktop.Core.Characters;
 using ZenDesktop.Core.Localization;
+using ZenDesktop.Core.Networking;
 using ZenDesktop.Core.Persistence;
 
 namespace ZenDesktop.Core.Music;
@@ -287,7 +288,7 @@ public sealed class MusicPlayerStore
                 await LoadStreamingTrackAsync(character, type, loadId).ConfigureAwait(true);
             }
         }
-        catch (MusicPlayerServiceException ex) when (ex.Kind == MusicPlayerServiceError.Subscription)
+        catch (AppApiException ex) when (ex.Kind == AppApiErrorKind.SubscriptionExpired && ex.SubscriptionKind is not null)
         {
             // A superseded load reports nothing, because the newer load owns the state.
             if (_activeLoadId != loadId)
@@ -301,13 +302,8 @@ public sealed class MusicPlayerStore
             ClearTrackMetadata();
             Phase = MusicPlaybackPhase.Failed;
             Notify();
-            // This is raised after Notify so listeners already see Failed. A device mismatch gets
-            // its own message.
-            SubscriptionExpired?.Invoke(
-                this,
-                ex.SubscriptionKind == SubscriptionSessionProblemKind.DeviceMismatch
-                    ? new L10nKey(L10nKey.Music_StopForDeviceMismatch)
-                    : new L10nKey(L10nKey.Subscription_PaidRequired));
+            // This is raised after Notify so listeners already see Failed.
+            SubscriptionExpired?.Invoke(this, ex.MessageKey);
         }
         catch
         {
