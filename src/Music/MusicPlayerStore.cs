@@ -85,9 +85,10 @@ public sealed class MusicPlayerStore
 
     public void SelectType(MusicPlaybackType type)
     {
-        // Unavailable types and reselecting the current type are ignored. The choice is persisted
-        // only when a device key exists.
-        if (!MusicPlaybackTypes.Available.Contains(type) || type == SelectedType)
+        // Unavailable types and reselecting the current type are ignored; sutra recitation, which
+        // has no tab in Available, is chosen from its catalogue. The choice is persisted only when
+        // a device key exists.
+        if (type == SelectedType || type != MusicPlaybackType.SutraRecitation && !MusicPlaybackTypes.Available.Contains(type))
         {
             return;
         }
