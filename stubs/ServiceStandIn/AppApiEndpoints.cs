@@ -1,3 +1,4 @@
+// Part of the backend stand-in (see Program.cs): the HTTP app API's paths, served from StandInState.
 using System.Globalization;
 using System.IO.Compression;
 using System.Security.Cryptography;

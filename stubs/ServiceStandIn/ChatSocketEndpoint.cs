@@ -1,3 +1,5 @@
+// Part of the backend stand-in (see Program.cs): the chat WebSocket, a plain stand-in for the
+// conversation service that builds its replies from what it is sent (no language model).
 using System.Buffers.Binary;
 using System.Net.WebSockets;
 using System.Text;

@@ -1,3 +1,5 @@
+// Part of the backend stand-in (see Program.cs): the in-memory accounts, devices, history, images
+// and membership that the app API and the chat socket share.
 using System.Security.Cryptography;
 using ZenDesktop.Core.Characters;
 using ZenDesktop.Core.Conversation;
