@@ -79,7 +79,8 @@ public sealed class ChatClientTests
         var events = new List<TextChatSocketEvent>();
 
         var error = await Assert.ThrowsAsync<TextChatSocketException>(
-            () => Client(server.Endpoint, responseSeconds: 0.5).SendTextAsync("hi", Imei, socketEvent =>
+            // Only silence waits out the deadline; the others get room for a slow first connection.
+            () => Client(server.Endpoint, responseSeconds: fault == "silence" ? 0.5 : 10).SendTextAsync("hi", Imei, socketEvent =>
             {
                 events.Add(socketEvent);
                 return Task.CompletedTask;
