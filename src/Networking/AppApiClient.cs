@@ -309,9 +309,8 @@ public sealed class AppApiClient : IAppApiClient
         data.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 
     private static string RequireImei(string? deviceImei) =>
-        string.IsNullOrWhiteSpace(deviceImei)
-            ? throw new AppApiException(AppApiErrorKind.MissingDeviceIdentifier)
-            : deviceImei.Trim();
+        TextChatProtocol.NormalizedDeviceImei(deviceImei)
+            ?? throw new AppApiException(AppApiErrorKind.MissingDeviceIdentifier);
 
     private static string Json<TBody>(TBody body) => JsonSerializer.Serialize(body);
 

@@ -1,3 +1,5 @@
+using ZenDesktop.Core.Conversation;
+
 namespace ZenDesktop.Core.Persistence;
 
 /// <summary>
@@ -7,10 +9,10 @@ namespace ZenDesktop.Core.Persistence;
 public static class ImeiScopedStorage
 {
     /// <summary>
-    /// Null or whitespace-only input gives null; anything else is returned trimmed.
+    /// The same rule the chat socket uses: null or whitespace-only input gives null; anything else
+    /// is returned trimmed.
     /// </summary>
-    public static string? NormalizedImei(string? imei) =>
-        imei?.Trim() is { Length: > 0 } normalized ? normalized : null;
+    public static string? NormalizedImei(string? imei) => TextChatProtocol.NormalizedDeviceImei(imei);
 
     /// <summary>
     /// For example, prefix "a.b" and IMEI " 860 " give "a.b.860".
