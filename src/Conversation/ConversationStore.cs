@@ -903,6 +903,8 @@ public sealed partial class ConversationStore
         }
         catch (Exception)
         {
+            // An image that cannot be kept for history fails on the bubble, so tracking ends.
+            FailImageGeneration(responseId, tracker.Kind);
             return Task.CompletedTask;
         }
         // Tracking is checked again after the save, and a replaced generation or a removed message

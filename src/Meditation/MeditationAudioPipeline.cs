@@ -235,9 +235,12 @@ public sealed class MeditationAudioPipeline : IDisposable
                 // PCM plays from its first byte.
                 sawBinaryOpus |= item.IsOpus;
                 // When no music start is found yet, this returns false and is retried after every
-                // later chunk over the whole growing preroll.
+                // later chunk over the whole growing preroll. A player that did not start has
+                // decided playback as failed, and nothing more is handed to it.
                 if (prerollBytes >= PrerollByteCount)
                     playbackStarted = StartPlayback(prerollChunks, prerollBytes, sawBinaryOpus);
+                if (!playbackStarted && _playbackDecision.Task.IsCompleted)
+                    break;
             }
         }
         catch (OperationCanceledException) { }

@@ -287,8 +287,10 @@ public sealed partial class MembershipInformationStore
 			cancellationToken.ThrowIfCancellationRequested();
 			await MarshalAsync(() =>
 			{
-				// The URL and phase are set before opening so that ReopenPaymentPage can retry. If
-				// opening fails, the throw leads to FinishWithErrorAsync, which clears both.
+				// Checked again on the UI side, since CancelAll may run before this callback. The URL
+				// and phase are set before opening so that ReopenPaymentPage can retry. If opening
+				// fails, the throw leads to FinishWithErrorAsync, which clears both.
+				cancellationToken.ThrowIfCancellationRequested();
 				_paymentPageUrl = checkout.PaymentUrl;
 				PurchasePhase = MembershipPurchasePhase.AwaitingBrowserPayment;
 				if (!_browserOpener(checkout.PaymentUrl))
@@ -378,9 +380,9 @@ public sealed partial class MembershipInformationStore
 						L10nKey.MembershipPaymentSuccessTitle,
 						L10nKey.MembershipPaymentSuccessMessage);
 				}).ConfigureAwait(false);
-				// Reloads balance and packages after success. The purchase token is untouched,
-				// since this path has already returned.
-				Load(deviceImei);
+				// Reloads balance and packages after success, on the UI side like every other state
+				// change. The purchase token is untouched, since this path has already returned.
+				await MarshalAsync(() => Load(deviceImei)).ConfigureAwait(false);
 				return;
 			}
 
@@ -442,7 +444,7 @@ public sealed partial class MembershipInformationStore
 				L10nKey.MembershipPaymentFailedTitle,
 				L10nKey.MembershipPaymentFailedMessage);
 		}).ConfigureAwait(false);
-		Load(deviceImei);
+		await MarshalAsync(() => Load(deviceImei)).ConfigureAwait(false);
 	}
 
 	private async Task FinishWithErrorAsync(Exception exception, string deviceImei)
@@ -460,7 +462,7 @@ public sealed partial class MembershipInformationStore
 				L10nKey.MembershipPurchaseErrorTitle,
 				messageKey);
 		}).ConfigureAwait(false);
-		Load(deviceImei);
+		await MarshalAsync(() => Load(deviceImei)).ConfigureAwait(false);
 	}
 
 	private static L10nKey RedemptionMessageKey(Exception exception)

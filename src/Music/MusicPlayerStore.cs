@@ -413,8 +413,10 @@ public sealed class MusicPlayerStore
             return _sutraCatalog;
         }
 
-        // The cache is read before the await so it is available as a fallback.
-        var cached = BuddhaSutraAudioCache.LoadCatalog(_preferences, _deviceImei);
+        // The cache is read before the await so it is available as a fallback. A device switch
+        // during the await leaves the new device's catalogue and cache untouched.
+        var deviceImei = _deviceImei;
+        var cached = BuddhaSutraAudioCache.LoadCatalog(_preferences, deviceImei);
         // If a fetch is already running, this joins it instead of starting another.
         _sutraCatalogTask ??= _service.FetchAllBuddhaSutraRecitationAudiosAsync();
         try
@@ -424,6 +426,11 @@ public sealed class MusicPlayerStore
             if (catalog.Count == 0)
             {
                 throw new InvalidOperationException("No track.");
+            }
+
+            if (deviceImei != _deviceImei)
+            {
+                return catalog;
             }
 
             SetSutraCatalog(catalog);
@@ -436,7 +443,7 @@ public sealed class MusicPlayerStore
             // propagates.
             return _sutraCatalog;
         }
-        catch (Exception) when (cached.Count > 0)
+        catch (Exception) when (cached.Count > 0 && deviceImei == _deviceImei)
         {
             SetSutraCatalog(cached);
             return cached;

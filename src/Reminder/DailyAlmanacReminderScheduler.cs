@@ -103,8 +103,10 @@ public sealed class DailyAlmanacReminderScheduler
             _nextRetryDates.Clear();
         }
 
-        // Delivery timers are cancelled synchronously. Fetch tokens are cancelled only after the
-        // fetcher's own cancellation completes, off the calling thread.
+        // Delivery timers are cancelled synchronously. Fetch tokens are cancelled off the calling
+        // thread before the fetcher's own cancellation, so a fetch it aborts is already known as
+        // cancelled, and are released once that completes. The tokens taken here are Stop's to
+        // release; the tasks leave them alone.
         foreach (var token in deliveryTokens)
         {
             token.Cancel();
@@ -113,10 +115,13 @@ public sealed class DailyAlmanacReminderScheduler
 
         _ = Task.Run(async () =>
         {
-            await _fetcher.CancelAsync().ConfigureAwait(false);
             foreach (var token in fetchTokens)
             {
                 token.Cancel();
+            }
+            await _fetcher.CancelAsync().ConfigureAwait(false);
+            foreach (var token in fetchTokens)
+            {
                 token.Dispose();
             }
         });
@@ -228,6 +233,11 @@ public sealed class DailyAlmanacReminderScheduler
             {
                 var result = await _fetcher.FetchAsync(imagePrompt, imageKind, cts.Token)
                     .ConfigureAwait(false);
+                // A fetch that Stop cancelled may still hand back what it had; it is dropped.
+                if (cts.IsCancellationRequested)
+                {
+                    return;
+                }
 
                 _marshalToUi(() =>
                 {
@@ -247,7 +257,7 @@ public sealed class DailyAlmanacReminderScheduler
                     ScheduleDelivery(store, reminder.Id, occurrence);
                 });
             }
-            catch (OperationCanceledException) when (cts.IsCancellationRequested)
+            catch (Exception) when (cts.IsCancellationRequested)
             {
             }
             catch (Exception)
@@ -255,6 +265,17 @@ public sealed class DailyAlmanacReminderScheduler
                 var message = _localization.Text(_plugin.DailyAlmanacReminderUnavailableKey, language);
                 _marshalToUi(() =>
                 {
+                    // A failure is fetched again after RetryInterval while that is still before the
+                    // occurrence; only then is the unavailable text saved and delivered.
+                    var retryDate = _now() + RetryInterval;
+                    lock (_gate)
+                    {
+                        _nextRetryDates[reminder.Id] = retryDate;
+                    }
+                    if (retryDate < occurrence)
+                    {
+                        return;
+                    }
                     store.SavePayload(reminder.Id, occurrence, message, language, imageInfo: null, imageData: null);
                     lock (_gate)
                     {
@@ -268,14 +289,15 @@ public sealed class DailyAlmanacReminderScheduler
                 lock (_gate)
                 {
                     // Removes the entry only if it is still this fetch's token, so a finishing
-                    // fetch cannot drop a newer one registered for the same reminder.
+                    // fetch cannot drop a newer one registered for the same reminder. A token that
+                    // Stop took is released by Stop.
                     if (_fetchTasks.TryGetValue(reminder.Id, out var current)
                         && ReferenceEquals(current, cts))
                     {
                         _fetchTasks.Remove(reminder.Id);
+                        cts.Dispose();
                     }
                 }
-                cts.Dispose();
             }
         }, cts.Token);
     }
@@ -334,14 +356,15 @@ public sealed class DailyAlmanacReminderScheduler
                     lock (_gate)
                     {
                         // Same ownership check as for fetches, so a replaced timer does not remove
-                        // its successor.
+                        // its successor, and a token taken by Stop or a replacement is released
+                        // there.
                         if (_deliveryTasks.TryGetValue(reminderId, out var current)
                             && ReferenceEquals(current, cts))
                         {
                             _deliveryTasks.Remove(reminderId);
+                            cts.Dispose();
                         }
                     }
-                    cts.Dispose();
                 }
             }, cts.Token);
         }

@@ -26,6 +26,7 @@ public sealed class DailyAlmanacReminderWebSocketFetcher : IDailyAlmanacReminder
     private readonly object _gate = new();
     private ITextChatClient? _sharedTextChatClient;
     private bool _isFetchInProgress;
+    private int _fetchGeneration;
 
     public DailyAlmanacReminderWebSocketFetcher(
         Func<ITextChatClient> makeTextChatClient,
@@ -50,6 +51,7 @@ public sealed class DailyAlmanacReminderWebSocketFetcher : IDailyAlmanacReminder
     {
         // Lets only one fetch run at a time. Other callers retry every 200 ms until the flag is
         // free or cancellation throws.
+        int generation;
         while (true)
         {
             lock (_gate)
@@ -57,6 +59,7 @@ public sealed class DailyAlmanacReminderWebSocketFetcher : IDailyAlmanacReminder
                 if (!_isFetchInProgress)
                 {
                     _isFetchInProgress = true;
+                    generation = _fetchGeneration;
                     break;
                 }
             }
@@ -150,10 +153,14 @@ public sealed class DailyAlmanacReminderWebSocketFetcher : IDailyAlmanacReminder
         }
         finally
         {
-            // Runs on every exit path, including exceptions, so a waiting caller can proceed.
+            // Runs on every exit path, including exceptions, so a waiting caller can proceed. After
+            // CancelAsync the flag belongs to the fetches that came after it and is left alone.
             lock (_gate)
             {
-                _isFetchInProgress = false;
+                if (generation == _fetchGeneration)
+                {
+                    _isFetchInProgress = false;
+                }
             }
         }
     }
@@ -168,6 +175,7 @@ public sealed class DailyAlmanacReminderWebSocketFetcher : IDailyAlmanacReminder
         lock (_gate)
         {
             _isFetchInProgress = false;
+            _fetchGeneration++;
             client = _sharedTextChatClient;
             _sharedTextChatClient = null;
         }

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using ZenDesktop.Core.Localization;
 using ZenDesktop.Core.Membership;
 using ZenDesktop.Core.Persistence;
@@ -7,10 +8,11 @@ namespace ZenDesktop.Core.Tests;
 [Collection("stand-in")]
 public sealed class MembershipTests(StandIn standIn)
 {
-    private static async Task<MembershipInformationStore> LoadedStore(SignedIn account, Func<Uri, bool>? browser = null)
+    private static async Task<MembershipInformationStore> LoadedStore(
+        SignedIn account, Func<Uri, bool>? browser = null, Action<Action>? marshalToUi = null)
     {
         var store = new MembershipInformationStore(
-            account.Manager, browser ?? (_ => true), availability: new MembershipPurchaseAvailability());
+            account.Manager, browser ?? (_ => true), marshalToUi, new MembershipPurchaseAvailability());
         store.Load(account.Imei);
         await Eventually.TrueAsync(() => !store.IsLoading);
         Assert.False(store.HasLoadError);
@@ -50,11 +52,12 @@ public sealed class MembershipTests(StandIn standIn)
     {
         var account = await standIn.SignInAsync();
         var opened = new List<Uri>();
+        using var ui = new UiThread();
         var store = await LoadedStore(account, url =>
         {
             opened.Add(url);
             return true;
-        });
+        }, ui.Post);
         var before = Expiry(store);
 
         store.PurchaseAnnualMembership(account.Imei);
@@ -66,17 +69,22 @@ public sealed class MembershipTests(StandIn standIn)
         Assert.Equal(MembershipPurchasePhase.AwaitingBrowserPayment, store.PurchasePhase);
         Assert.True(store.ShouldWarnBeforeClosing);
 
-        // The store reloads right after crediting, so the credited balance is caught as it lands.
+        // The store reloads right after crediting, so the credited balance is caught as it lands;
+        // every change, the reload's too, is announced on the UI thread.
         UserAiSubscriptionBalance? credited = null;
+        var offUi = 0;
         store.Changed += (_, _) =>
         {
+            if (Thread.CurrentThread != ui.Thread)
+                offUi++;
             if (store.PurchaseNotice?.MessageKey == L10nKey.MembershipPaymentSuccessMessage)
                 credited ??= store.Balance;
         };
         await standIn.MarkOrderPaidAsync(page.Segments[^1]);
-        await Eventually.TrueAsync(() => credited is not null, 10_000);
+        await Eventually.TrueAsync(() => credited is not null && store.Balance is not null && !store.IsLoading, 10_000);
         Assert.Equal(MembershipPurchasePhase.Idle, store.PurchasePhase);
         Assert.Equal(before.AddYears(1), BeijingSubscriptionTime.Date(credited!.ExpireTime));
+        Assert.Equal(0, offUi);
     }
 
     [Fact]
@@ -98,5 +106,29 @@ public sealed class MembershipTests(StandIn standIn)
         Coordinator().CheckIfNeeded(presented.Add);
         Assert.Single(presented);
         Assert.True(notices.IsCompleted(account.Imei));
+    }
+
+    /// <summary>
+    /// A shell's UI thread: posted actions run on it one at a time, in order.
+    /// </summary>
+    private sealed class UiThread : IDisposable
+    {
+        private readonly BlockingCollection<Action> _actions = new();
+
+        public UiThread()
+        {
+            Thread = new Thread(() =>
+            {
+                foreach (var action in _actions.GetConsumingEnumerable())
+                    action();
+            }) { IsBackground = true };
+            Thread.Start();
+        }
+
+        public Thread Thread { get; }
+
+        public void Post(Action action) => _actions.Add(action);
+
+        public void Dispose() => _actions.CompleteAdding();
     }
 }

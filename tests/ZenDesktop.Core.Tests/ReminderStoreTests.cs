@@ -1,3 +1,4 @@
+using ZenDesktop.Core.Characters;
 using ZenDesktop.Core.Conversation;
 using ZenDesktop.Core.Fortune;
 using ZenDesktop.Core.Localization;
@@ -116,4 +117,86 @@ public sealed class ReminderStoreTests : IDisposable
     [InlineData("Answer <think>kept</think>", "Answer <think>kept</think>")]
     public void RemovingThinkingPrefaceKeepsOnlyTheReply(string text, string expected) =>
         Assert.Equal(expected, DailyAlmanacReminderText.RemovingThinkingPreface(text));
+
+    [Fact]
+    public async Task TheSchedulerRetriesAFailedPrefetchDeliversTheUnavailableTextOnlyOnceDueAndNothingAfterStop()
+    {
+        var localization = new LocalizationService(AppLanguage.English);
+        var plugin = PetCharacterPluginRegistry.Get(PetCharacter.EasternSage);
+        var delivered = new List<string>();
+        DateTimeOffset now = default;
+        (DailyAlmanacReminderScheduler Scheduler, DateTimeOffset Occurrence) Start(ScriptedFetcher fetcher, DateOnly date)
+        {
+            var store = MakeStore();
+            Assert.Equal(DailyAlmanacReminderAddResult.Added, AddOnce(store, date, 9, 30));
+            var occurrence = store.OccurrenceDate(store.Reminders[^1], Now.AddDays(date.DayNumber - Today.DayNumber))!.Value;
+            var scheduler = new DailyAlmanacReminderScheduler(store, localization, plugin, fetcher: fetcher, now: () => now);
+            scheduler.Delivered += (_, delivery) => delivered.Add(delivery.Text);
+            return (scheduler, occurrence);
+        }
+
+        // Failed in the prefetch window: fetched again after the retry interval.
+        var fetcher = new ScriptedFetcher(null, "Today's almanac");
+        var (scheduler, occurrence) = Start(fetcher, Today);
+        now = occurrence - TimeSpan.FromMinutes(8);
+        scheduler.Process(now);
+        await Eventually.TrueAsync(() =>
+        {
+            scheduler.Process(now + DailyAlmanacReminderScheduler.RetryInterval);
+            return fetcher.Fetches == 2;
+        });
+        now = occurrence;
+        await Eventually.TrueAsync(() =>
+        {
+            scheduler.Process(now);
+            return delivered.Count == 1;
+        });
+        Assert.Equal("Today's almanac", delivered[0]);
+
+        // Failed once due: no retry fits, so the unavailable text is delivered.
+        (scheduler, occurrence) = Start(new ScriptedFetcher(null, "Too late"), Today.AddDays(1));
+        now = occurrence + TimeSpan.FromMinutes(1);
+        scheduler.Process(now);
+        await Eventually.TrueAsync(() => delivered.Count == 2);
+        Assert.Equal(localization[plugin.DailyAlmanacReminderUnavailableKey], delivered[1]);
+
+        // Stopped while a fetch runs: the socket closing under it is no failure to deliver.
+        fetcher = new ScriptedFetcher(ScriptedFetcher.Held);
+        (scheduler, occurrence) = Start(fetcher, Today.AddDays(2));
+        now = occurrence + TimeSpan.FromMinutes(1);
+        scheduler.Process(now);
+        await Eventually.TrueAsync(() => fetcher.Fetches == 1);
+        scheduler.Stop();
+        await Task.Delay(300);
+        Assert.Equal(2, delivered.Count);
+    }
+
+    /// <summary>
+    /// Answers fetches in turn: a text, null for a failed fetch, or Held for one that waits until
+    /// CancelAsync closes its socket.
+    /// </summary>
+    private sealed class ScriptedFetcher(params string?[] script) : IDailyAlmanacReminderFetching
+    {
+        public const string Held = "held";
+        private readonly TaskCompletionSource<DailyAlmanacReminderFetchResult> _held = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        private int _fetches;
+
+        public int Fetches => Volatile.Read(ref _fetches);
+
+        public Task<DailyAlmanacReminderFetchResult> FetchAsync(
+            string prompt, TaoistConversationImageKind imageKind, CancellationToken cancellationToken = default) =>
+            script[Interlocked.Increment(ref _fetches) - 1] switch
+            {
+                Held => _held.Task,
+                null => Task.FromException<DailyAlmanacReminderFetchResult>(new HttpRequestException("offline")),
+                var text => Task.FromResult(new DailyAlmanacReminderFetchResult(text, null, null)),
+            };
+
+        public async Task CancelAsync()
+        {
+            _held.TrySetException(new IOException("The socket was closed."));
+            // Closing the socket takes a moment after the fetch has seen it go.
+            await Task.Delay(200);
+        }
+    }
 }
