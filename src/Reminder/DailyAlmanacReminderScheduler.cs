@@ -268,12 +268,12 @@ public sealed class DailyAlmanacReminderScheduler
                     // A failure is fetched again after RetryInterval while that is still before the
                     // occurrence; only then is the unavailable text saved and delivered.
                     var retryDate = _now() + RetryInterval;
-                    lock (_gate)
-                    {
-                        _nextRetryDates[reminder.Id] = retryDate;
-                    }
                     if (retryDate < occurrence)
                     {
+                        lock (_gate)
+                        {
+                            _nextRetryDates[reminder.Id] = retryDate;
+                        }
                         return;
                     }
                     store.SavePayload(reminder.Id, occurrence, message, language, imageInfo: null, imageData: null);
