@@ -17,9 +17,9 @@ public sealed record MeditationGuidance(
         var id = ReadLossyString(data, "id") ??
                  throw new JsonException("Meditation guidance is missing an id.");
         // The display name comes from "core_mechanism"; a missing or non-string value gives "".
-        var name = data.TryGetProperty("core_mechanism", out var name1) &&
-                   name1.ValueKind == JsonValueKind.String
-            ? name1.GetString() ?? ""
+        var name = data.TryGetProperty("core_mechanism", out var nameValue) &&
+                   nameValue.ValueKind == JsonValueKind.String
+            ? nameValue.GetString() ?? ""
             : "";
         int? duration = null;
         if (data.TryGetProperty("duration", out var durationValue))
