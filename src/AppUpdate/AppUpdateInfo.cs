@@ -20,7 +20,7 @@ public sealed record AppUpdateInfo(
     /// </summary>
     public bool IsValidUpdate =>
         IsUpdate &&
-        Link is { Scheme: var scheme } link &&
+        Link is { Scheme: var scheme } &&
         scheme.Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) &&
         AppVersion.Compare(Version, AppVersion.Current) > 0;
 
