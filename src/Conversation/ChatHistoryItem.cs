@@ -91,8 +91,8 @@ namespace ZenDesktop.Core.Conversation
                 // Numeric strings such as "7" are accepted, parsed with the current culture.
                 // Fractions or values outside int range give null.
                 case JsonValueKind.String
-                    when int.TryParse(value.GetString(), out var text):
-                    return text;
+                    when int.TryParse(value.GetString(), out var parsed):
+                    return parsed;
                 case JsonValueKind.Number
                     when value.TryGetInt32(out var number):
                     return number;
