@@ -16,19 +16,19 @@ namespace ZenDesktop.Core.Conversation
         /// </summary>
         public IReadOnlyList<TextChatSocketEvent> Consume(string type, string? state, string text)
         {
-            if (type != "tts")
+            if (type != TextChatProtocol.ResponseType)
                 return Array.Empty<TextChatSocketEvent>();
 
             switch (state)
             {
-                case "start":
+                case TextChatProtocol.StartState:
                     // Started is emitted at most once: start, sentence_start, audio and opus all
                     // check and set HasStarted.
                     if (HasStarted || HasFinished)
                         return Array.Empty<TextChatSocketEvent>();
                     HasStarted = true;
                     return [new TextChatSocketEvent.Started()];
-                case "sentence_start":
+                case TextChatProtocol.TextState:
                     // Sentence text is dropped after stop so no fragment follows Finished.
                     if (HasStopReceived || HasFinished)
                         return Array.Empty<TextChatSocketEvent>();
@@ -45,7 +45,7 @@ namespace ZenDesktop.Core.Conversation
 
                     sentenceEvents.Add(new TextChatSocketEvent.TextFragment(text));
                     return sentenceEvents;
-                case "stop":
+                case TextChatProtocol.StopState:
                     if (HasStopReceived || HasFinished)
                         return Array.Empty<TextChatSocketEvent>();
                     // Stop marks the stream as started before Finish so a later start or audio
@@ -102,7 +102,7 @@ namespace ZenDesktop.Core.Conversation
             // A stop that arrives before this request has started is dropped without setting
             // HasStopReceived, so it cannot end the request early; once started, stop goes through
             // Consume as usual.
-            if (type == "tts" && state == "stop" && !HasStarted)
+            if (type == TextChatProtocol.ResponseType && state == TextChatProtocol.StopState && !HasStarted)
                 return Array.Empty<TextChatSocketEvent>();
 
             return Consume(type, state, text);
