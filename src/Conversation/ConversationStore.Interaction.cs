@@ -6,5 +6,5 @@ public sealed partial class ConversationStore
     /// New sends wait while a request is active, a reply is streaming or an image is still being
     /// generated.
     /// </summary>
-    public bool IsInteractionLocked => _activeRequestIdPublished is not null || IsReplying || IsGeneratingImage;
+    public bool IsInteractionLocked => _activeRequestId is not null || IsReplying || IsGeneratingImage;
 }

@@ -49,7 +49,7 @@ public sealed partial class ConversationStore
     private bool _isReplying;
     private bool _isAwaitingResponse;
     private bool _isGeneratingImage;
-    private Guid? _activeRequestIdPublished;
+    private Guid? _activeRequestId;
     private DateTimeOffset _lastHistoryLoadMoreAt = DateTimeOffset.MinValue;
 
     public IReadOnlyList<ConversationMessage> Messages { get; private set; } = [];
@@ -379,7 +379,7 @@ public sealed partial class ConversationStore
             {
                 // If another request has taken over meanwhile, this one adds nothing to the
                 // conversation.
-                if (_activeRequestIdPublished != requestId) return;
+                if (_activeRequestId != requestId) return;
                 FinishResponse(responseId);
                 RemoveEmptyResponse(responseId);
                 AppendServiceMessage(ZenDesktop.Core.Localization.L10nKey.ChatCharacterUnavailable);
@@ -395,14 +395,14 @@ public sealed partial class ConversationStore
             catch (OperationCanceledException)
             {
                 // Cancellation adds no service message. It only closes the reply and its audio.
-                if (_activeRequestIdPublished != requestId || IsResponseFinished(responseId)) return;
+                if (_activeRequestId != requestId || IsResponseFinished(responseId)) return;
                 FailActiveAudio(responseId);
                 FinishResponse(responseId);
                 RemoveEmptyResponse(responseId);
             }
             catch (TextChatSocketException error)
             {
-                if (_activeRequestIdPublished != requestId || IsResponseFinished(responseId)) return;
+                if (_activeRequestId != requestId || IsResponseFinished(responseId)) return;
                 FailActiveAudio(responseId);
                 FinishResponse(responseId);
                 RemoveEmptyResponse(responseId);
@@ -410,7 +410,7 @@ public sealed partial class ConversationStore
             }
             catch (Exception)
             {
-                if (_activeRequestIdPublished != requestId || IsResponseFinished(responseId)) return;
+                if (_activeRequestId != requestId || IsResponseFinished(responseId)) return;
                 FailActiveAudio(responseId);
                 FinishResponse(responseId);
                 RemoveEmptyResponse(responseId);
@@ -422,7 +422,7 @@ public sealed partial class ConversationStore
             // Only the send that still owns the active request clears the shared state. A send
             // superseded by CancelActiveConversation or a newer send must not reset the newer
             // one's flags.
-            if (_activeRequestIdPublished == requestId)
+            if (_activeRequestId == requestId)
             {
                 SetActiveRequestId(null);
                 _activeResponseId = null;
@@ -480,7 +480,7 @@ public sealed partial class ConversationStore
             var deviceImei = await _identityProvider.CurrentTextChatDeviceImeiAsync().ConfigureAwait(true);
             if (deviceImei is null)
             {
-                if (_activeRequestIdPublished != requestId) return;
+                if (_activeRequestId != requestId) return;
                 FinishResponse(responseId);
                 RemoveEmptyResponse(responseId);
                 UpdateVoiceInputMessage(voiceInputMessageId, _localization[ZenDesktop.Core.Localization.L10nKey.VoiceRecognitionFailed]);
@@ -496,14 +496,14 @@ public sealed partial class ConversationStore
             }
             catch (OperationCanceledException)
             {
-                if (_activeRequestIdPublished != requestId || IsResponseFinished(responseId)) return;
+                if (_activeRequestId != requestId || IsResponseFinished(responseId)) return;
                 FailActiveAudio(responseId);
                 FinishResponse(responseId);
                 RemoveEmptyResponse(responseId);
             }
             catch (TextChatSocketException error)
             {
-                if (_activeRequestIdPublished != requestId || IsResponseFinished(responseId)) return;
+                if (_activeRequestId != requestId || IsResponseFinished(responseId)) return;
                 FailActiveAudio(responseId);
                 FinishResponse(responseId);
                 RemoveEmptyResponse(responseId);
@@ -512,7 +512,7 @@ public sealed partial class ConversationStore
             }
             catch (Exception)
             {
-                if (_activeRequestIdPublished != requestId || IsResponseFinished(responseId)) return;
+                if (_activeRequestId != requestId || IsResponseFinished(responseId)) return;
                 FailActiveAudio(responseId);
                 FinishResponse(responseId);
                 RemoveEmptyResponse(responseId);
@@ -522,7 +522,7 @@ public sealed partial class ConversationStore
         }
         finally
         {
-            if (_activeRequestIdPublished == requestId)
+            if (_activeRequestId == requestId)
             {
                 SetActiveRequestId(null);
                 _activeResponseId = null;
@@ -1403,7 +1403,7 @@ public sealed partial class ConversationStore
 
     private void SetActiveRequestId(Guid? value)
     {
-        _activeRequestIdPublished = value;
+        _activeRequestId = value;
         SyncSocketActivity();
     }
 
