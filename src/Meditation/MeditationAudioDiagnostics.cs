@@ -27,7 +27,8 @@ internal static class MeditationAudioDiagnostics
             var basePath = Path.Combine(directory, $"{streamId:N}-preroll");
             // The WAV header assumes 24 kHz mono 16-bit PCM, which matches the report's 48,000
             // bytes per second (24,000 × 2).
-            File.WriteAllBytes($"{basePath}.wav", WavEncoder.Encode(pcm, 24_000, 1, 16));
+            File.WriteAllBytes($"{basePath}.wav", WavEncoder.Encode(pcm,
+                TtsPcmStreamSession.SampleRate, TtsPcmStreamSession.Channels, TtsPcmStreamSession.BitsPerSample));
             File.WriteAllText($"{basePath}.txt", BuildAmplitudeReport(pcm), new UTF8Encoding(false));
         }
         catch (Exception)
@@ -38,11 +39,11 @@ internal static class MeditationAudioDiagnostics
 
     private static string BuildAmplitudeReport(byte[] pcm)
     {
-        const int bytesPerSecond = 48_000;
+        const int bytesPerSecond = TtsPcmStreamSession.BytesPerSecond;
         // For example, 100,000 bytes gives 3 seconds, and the last one covers only 4,000 bytes.
         var secondCount = (int)Math.Ceiling(pcm.Length / (double)bytesPerSecond);
         var report = new StringBuilder();
-        report.AppendLine($"format={24_000}Hz mono 16-bit PCM");
+        report.AppendLine($"format={TtsPcmStreamSession.SampleRate}Hz mono 16-bit PCM");
         report.AppendLine($"bytes={pcm.Length}");
         report.AppendLine($"durationSeconds={pcm.Length / (double)bytesPerSecond:F3}");
 

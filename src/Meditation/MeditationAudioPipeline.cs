@@ -33,7 +33,7 @@ public sealed class MeditationAudioPipeline : IDisposable
     /// Whole seconds only: the threshold is truncated before scaling, so 3.9 s gives 3 * 48000 =
     /// 144000 bytes. All byte/second conversions here use 48000.
     /// </summary>
-    private static readonly int PrerollByteCount = (int)TtsPcmStreamSession.StreamingThreshold.TotalSeconds * 48000;
+    private static readonly int PrerollByteCount = (int)TtsPcmStreamSession.StreamingThreshold.TotalSeconds * TtsPcmStreamSession.BytesPerSecond;
     private const double MusicStartRmsThreshold = 800.0;
     private const int MusicStartConsecutiveSeconds = 2;
     private int _bufferedBytes;
@@ -64,7 +64,7 @@ public sealed class MeditationAudioPipeline : IDisposable
     /// Counts every decoded byte, including leading audio later discarded; 96000 bytes reads as 2
     /// s.
     /// </summary>
-    public TimeSpan BufferedDuration => TimeSpan.FromSeconds(Math.Max(0, Volatile.Read(ref _bufferedBytes)) / 48000.0);
+    public TimeSpan BufferedDuration => TimeSpan.FromSeconds(Math.Max(0, Volatile.Read(ref _bufferedBytes)) / (double)TtsPcmStreamSession.BytesPerSecond);
 
     public bool EnqueueOpus(byte[] packet) => EnqueueReceive(packet, isOpus: true);
     public bool EnqueuePcm(byte[] pcm) => EnqueueReceive(pcm, isOpus: false);
@@ -334,7 +334,7 @@ public sealed class MeditationAudioPipeline : IDisposable
     // mean-square amplitude is at least 800 squared.
     private static int? FindMusicStartByteOffset(byte[] pcm)
     {
-        const int bytesPerSecond = 48000;
+        const int bytesPerSecond = TtsPcmStreamSession.BytesPerSecond;
         // A trailing partial block is never scanned: 130000 bytes gives 2 blocks and leaves 34000
         // bytes unchecked.
         var seconds = pcm.Length / bytesPerSecond;
