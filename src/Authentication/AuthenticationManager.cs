@@ -277,7 +277,7 @@ public sealed class AuthenticationManager : ITextChatIdentityProvider, IConversa
             var page = 1;
             while (true)
             {
-                var result = await _apiClient.FetchBuddhaSutraRecitationAudiosAsync(page, 200, cancellationToken).ConfigureAwait(false);
+                var result = await _apiClient.FetchBuddhaSutraRecitationAudiosAsync(page, BuddhaSutraAudioPage.DefaultPageSize, cancellationToken).ConfigureAwait(false);
                 all.AddRange(result.Audios);
                 // Pages of 200 are requested until the reported total is reached. Example: a total
                 // of 450 needs pages 1 to 3 (200 + 200 + 50). The empty-page check ends the loop

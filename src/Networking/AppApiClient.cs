@@ -111,7 +111,7 @@ public sealed class AppApiClient : IAppApiClient
 
     public Task<BuddhaSutraAudioPage> FetchBuddhaSutraRecitationAudiosAsync(
         int page,
-        int pageSize = 200,
+        int pageSize = BuddhaSutraAudioPage.DefaultPageSize,
         CancellationToken cancellationToken = default) =>
         SendAsync(HttpMethod.Get, Query(AppApiRoutes.SutraRecitationAudios, ("page", page), ("pageSize", pageSize)),
             null, true, BuddhaSutraAudioPage.FromJson, cancellationToken);

@@ -44,7 +44,7 @@ public interface IAppApiClient
 
     Task<BuddhaSutraAudioPage> FetchBuddhaSutraRecitationAudiosAsync(
         int page,
-        int pageSize = 200,
+        int pageSize = BuddhaSutraAudioPage.DefaultPageSize,
         CancellationToken cancellationToken = default);
 
     /// <summary>
