@@ -575,13 +575,13 @@ public sealed class MeditationStore
             }
 
             _pipeline?.MarkReceiveFinished();
-            var decodeCompleted = false;
+            var playbackStarted = false;
             if (_pipeline is { } pipeline)
             {
                 await pipeline.WaitForDecodeCompletedAsync(cancellationToken).ConfigureAwait(false);
                 // A false decision with no playback started is treated as audio too short to play.
                 // It leads to a retry or to MeditationAudioTooShort.
-                decodeCompleted = await pipeline.WaitForPlaybackDecisionAsync(cancellationToken)
+                playbackStarted = await pipeline.WaitForPlaybackDecisionAsync(cancellationToken)
                     .ConfigureAwait(false);
             }
 
@@ -589,7 +589,7 @@ public sealed class MeditationStore
             // StreamingThreshold is never cached, so a short result leaves no cache entry.
             FinishAudioStream();
 
-            if (!decodeCompleted && !_hasStartedPlayback)
+            if (!playbackStarted && !_hasStartedPlayback)
             {
                 if (await RetrySelectedThemeIfPossibleAsync(
                         requestId,
@@ -913,13 +913,13 @@ public sealed class MeditationStore
         L10nKey themedRequestCommandFormatKey,
         MeditationGuidance? guidance)
     {
-        if (guidance is { } guidance_)
+        if (guidance is { } selectedGuidance)
         {
             // 已选中主题：用它生成带主题的 AI 请求文案。
             return _localization.Format(
                 themedRequestCommandFormatKey,
                 language,
-                guidance_.Name);
+                selectedGuidance.Name);
         }
 
         // 未选中主题：使用标准请求命令。
