@@ -38,7 +38,7 @@ public static class Mp3FrameHeader
                 continue;
             }
 
-            var bitrateIndex = (data[offset + 2] & 0xf0) >>> 4;
+            var bitrateIndex = (data[offset + 2] & 0xf0) >> 4;
             if (bitrateIndex is 0 or 15)
             {
                 continue;
