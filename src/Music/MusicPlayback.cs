@@ -58,8 +58,8 @@ public static class MusicPlaybackTypes
     /// </summary>
     public static int? AudioQueryType(this MusicPlaybackType type) => type switch
     {
-        MusicPlaybackType.Healing => 0,
-        MusicPlaybackType.SingingBowl => 1,
+        MusicPlaybackType.Healing => MusicAudioQueryType.HealingMusic,
+        MusicPlaybackType.SingingBowl => MusicAudioQueryType.SingingBowl,
         _ => null
     };
 }
