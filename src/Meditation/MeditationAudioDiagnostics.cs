@@ -27,8 +27,7 @@ internal static class MeditationAudioDiagnostics
             var basePath = Path.Combine(directory, $"{streamId:N}-preroll");
             // The WAV header assumes 24 kHz mono 16-bit PCM, which matches the report's 48,000
             // bytes per second (24,000 × 2).
-            File.WriteAllBytes($"{basePath}.wav", WavEncoder.Encode(pcm,
-                TtsPcmStreamSession.SampleRate, TtsPcmStreamSession.Channels, TtsPcmStreamSession.BitsPerSample));
+            File.WriteAllBytes($"{basePath}.wav", WavEncoder.Encode(pcm));
             File.WriteAllText($"{basePath}.txt", BuildAmplitudeReport(pcm), new UTF8Encoding(false));
         }
         catch (Exception)
